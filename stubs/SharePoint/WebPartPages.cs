@@ -82,7 +82,7 @@ namespace Microsoft.SharePoint.WebPartPages
         private static PropertyDescriptorCollection Personalizable(WebPart part)
         {
             return new PropertyDescriptorCollection(TypeDescriptor.GetProperties(part).Cast<PropertyDescriptor>()
-                .Where(p => p.Attributes[typeof(PersonalizableAttribute)] != null).ToArray());
+                .Where(p => ((PersonalizableAttribute)p.Attributes[typeof(PersonalizableAttribute)]).IsPersonalizable).ToArray());
         }
 
         private static Dictionary<string, string> Values(WebPart part)
