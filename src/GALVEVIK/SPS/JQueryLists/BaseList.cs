@@ -233,7 +233,7 @@ namespace GALVEVIK.SPS.JQueryLists
             try{
                 if (int.TryParse(Field, out i))
                 {
-                    f = list.Fields[0];	
+                    f = list.Fields[i];
                     s = item[i];
                     
                 }
