@@ -168,6 +168,7 @@ namespace GALVEVIK.SPS.JQueryLists
         protected void ddlList_SelectedIndexChanged(Object sender, EventArgs e)
         {
             LoadFields(ddlGroupField);
+            LoadFields(ddlContentField);
             LoadViews();
         }
 
