@@ -105,7 +105,10 @@ namespace TabsList.UI.WebControls.WebParts
         /// <param name="writer">The HTML writer to write out to</param>
         protected override void Render(HtmlTextWriter writer)
         {
-            RenderTabs(writer);
+            if (_error)
+                base.RenderContents(writer);
+            else
+                RenderTabs(writer);
         }
 
         /// <summary>
