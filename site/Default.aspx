@@ -4,7 +4,7 @@
 <%@ Register TagPrefix="TabsList" Namespace="TabsList.UI.WebControls.WebParts" Assembly="TabsList" %>
 <!DOCTYPE html>
 <html>
-<head runat="server"><title>Tabs List</title></head>
+<head runat="server"><meta charset="utf-8" /><title>Tabs List</title></head>
 <body>
 <form runat="server">
 <SharePoint:SPWebPartManager ID="WebPartManager" runat="server" />
