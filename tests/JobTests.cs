@@ -129,7 +129,7 @@ namespace TabsList.Tests
             Assert.Contains("<textarea cols=\"20\" rows=\"2\" name=\"ACEditor$ctl06\"", pane);
             Assert.DoesNotContain("name=\"ACEditor$ctl05\"", pane);
 
-            var ok = site.Post(pane, "ACEditor$ctl01=Open tasks", "ACEditor$ctl02=Status", "ACEditor$ctl06=<i>[Row.Title]</i>: [Row.Cost]", "ctl03=OK");
+            var ok = site.Post(pane, "ACEditor$ctl01=Open tasks", "ACEditor$ctl02=Status", "ACEditor$ctl06=<i>[Row.Title]</i>: [Row.Cost]", "ToolPaneOK=OK");
             Assert.True(ok.StatusCode == HttpStatusCode.Found, ok.Content.ReadAsStringAsync().Result);
             Assert.Equal(new[] { "Open: <i>Book venue</i>: $1,234.50 | <i>Order food</i>: $560.00" }, Site.Tabs(site.Get()));
         }

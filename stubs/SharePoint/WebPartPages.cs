@@ -115,7 +115,7 @@ namespace Microsoft.SharePoint.WebControls
                 Controls.Add(new LiteralControl("<h3>" + editor.Title + "</h3>"));
                 Controls.Add(editor);
             }
-            Button ok = new Button { Text = "OK" };
+            Button ok = new Button { ID = ID + "OK", Text = "OK" };
             ok.Click += delegate
             {
                 foreach (EditorPart editor in Controls.OfType<EditorPart>())
@@ -123,7 +123,7 @@ namespace Microsoft.SharePoint.WebControls
                 WebPartManager.GetCurrentWebPartManager(Page).SetPersonalizationDirty(part);
                 Close();
             };
-            Button cancel = new Button { Text = "Cancel" };
+            Button cancel = new Button { ID = ID + "Cancel", Text = "Cancel" };
             cancel.Click += delegate { Close(); };
             Controls.Add(ok);
             Controls.Add(cancel);
