@@ -306,7 +306,7 @@ namespace Microsoft.SharePoint
     {
         public string GetFieldValueForEdit(string value)
         {
-            return value == null ? "" : AfterPrefix(value.ToString());
+            return value == null ? "" : AfterPrefix(value);
         }
     }
 
