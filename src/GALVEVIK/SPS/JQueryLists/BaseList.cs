@@ -243,6 +243,8 @@ namespace GALVEVIK.SPS.JQueryLists
                     s = item[Field];
                 }
 
+                if (s == null)
+                    return "";
                 
 
                 if (f != null)
