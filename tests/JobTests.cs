@@ -85,13 +85,13 @@ namespace TabsList.Tests
         public void FieldValues_EachFieldTypeIsFormattedAndAnUnknownFieldIsNamed()
         {
             site.Personalize("ListName=Tasks", "ViewName=Open tasks", "GroupField=Title", "ContentType=Template", "ContentTemplate=" +
-                "[Row.Assigned To]|[Row.Link]|[Row.Days Left]|[Row.Cost]|[Row.Office]|[Row.Due Date]|[Row.Urgent]|[Row.Notes]|[Row.Comment]|[Row.Nowhere]");
+                "[Row.Assigned To]|[Row.Link]|[Row.Days Left]|[Row.Cost]|[Row.Office]|[Row.Due Date]|[Row.Urgent]|[Row.Notes]|[Row.Comment]|[Row.4]|[Row.Nowhere]");
             string[] tabs = Site.Tabs(site.Get());
 
             Assert.Equal(2, tabs.Length);
-            Assert.StartsWith("Book venue: Ann Lee|http://intranet.example/venue|7|$1,234.50|Oslo|12/20/2026|Yes|<b>Call</b> first|Seats &lt; 50|<span title=\"", tabs[0]);
+            Assert.StartsWith("Book venue: Ann Lee|http://intranet.example/venue|7|$1,234.50|Oslo|12/20/2026|Yes|<b>Call</b> first|Seats &lt; 50|$1,234.50|<span title=\"", tabs[0]);
             Assert.EndsWith("\">The Field could not be found!</span>", tabs[0]);
-            Assert.StartsWith("Order food: Bo Berg|http://intranet.example/food|5|$560.00|Oslo|12/18/2026|No|Vegetarian <u>too</u>||", tabs[1]);
+            Assert.StartsWith("Order food: Bo Berg|http://intranet.example/food|5|$560.00|Oslo|12/18/2026|No|Vegetarian <u>too</u>||$560.00|", tabs[1]);
         }
 
         [Fact]

@@ -271,7 +271,7 @@ namespace GALVEVIK.SPS.JQueryLists
                     }
                     else if (f is SPFieldCurrency)
                     {
-                    	s = item.GetFormattedValue(Field);
+                    	s = item.GetFormattedValue(f.Title);
                     }
                     else if (f is SPFieldDateTime)
                     {
@@ -279,7 +279,7 @@ namespace GALVEVIK.SPS.JQueryLists
                     }
                     else if (f is SPFieldLookup)
                     {
-                  	s = item.GetFormattedValue(Field);
+                  	s = item.GetFormattedValue(f.Title);
                     }
                     else if (f is SPFieldBoolean)
                     {
