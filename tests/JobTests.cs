@@ -72,13 +72,14 @@ namespace TabsList.Tests
         public void Content_TemplateFillsFieldsUrlsAndGroupAndZeroesTableSpacing()
         {
             site.Personalize("ViewName=Reports", "ContentType=Template",
-                "ContentTemplate=<table><tr><td>[Row.0]</td></tr></table><a href=\"[Row.EditUrl]\">[Row.Author]</a> <a href=\"[Row.ViewUrl]\">[WebPart.Group]</a>");
+                "ContentTemplate=<table><tr><td>[Row.0]</td></tr></table><a href=\"[Row.EditUrl]\">[Row.Author]</a> <a href=\"[Row.ViewUrl]\">[WebPart.Group]</a> [Row.EditJavaScript]");
             string[] tabs = Site.Tabs(site.Get());
 
             Assert.Single(tabs);
             Assert.Contains("Report: <table cellpadding=\"0\" cellspacing=\"0\"><tr><td>Annual report 2025</td></tr></table>" +
-                "<a href=\"/Lists/Documents/EditForm.aspx?ID=1&Source=http%3a%2f%2f127.0.0.1%3a18090%2fDefault.aspx\">Ann Lee</a> " +
-                "<a href=\"/Lists/Documents/DispForm.aspx?ID=1&Source=http%3a%2f%2f127.0.0.1%3a18090%2fDefault.aspx\">Report</a> | ", tabs[0]);
+                "<a href=\"/Shared Documents/Forms/EditForm.aspx?ID=1&Source=http%3a%2f%2f127.0.0.1%3a18090%2fDefault.aspx\">Ann Lee</a> " +
+                "<a href=\"/Shared Documents/Forms/DispForm.aspx?ID=1&Source=http%3a%2f%2f127.0.0.1%3a18090%2fDefault.aspx\">Report</a> " +
+                "javascript:window.location.href='/Shared Documents/Forms/EditForm.aspx?ID=1&Source=http%3a%2f%2f127.0.0.1%3a18090%2fDefault.aspx'; | ", tabs[0]);
         }
 
         [Fact]

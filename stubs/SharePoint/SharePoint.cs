@@ -94,6 +94,9 @@ namespace Microsoft.SharePoint
         public SPList(XElement list)
         {
             Title = (string)list.Attribute("Title");
+            string forms = (string)list.Attribute("Forms") ?? "/Lists/" + Title;
+            DefaultEditFormUrl = forms + "/EditForm.aspx";
+            DefaultDisplayFormUrl = forms + "/DispForm.aspx";
             Fields = new SPFieldCollection();
             Fields.AddRange(list.Elements("Field").Select(SPField.Create));
             Views = new SPViewCollection();
@@ -104,6 +107,11 @@ namespace Microsoft.SharePoint
         }
 
         public string Title { get; private set; }
+
+        /// <summary>The server-relative URLs of the list's forms, in the folder that attribute Forms names.</summary>
+        public string DefaultEditFormUrl { get; private set; }
+
+        public string DefaultDisplayFormUrl { get; private set; }
 
         public SPFieldCollection Fields { get; private set; }
 

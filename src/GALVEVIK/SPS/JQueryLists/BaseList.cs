@@ -173,11 +173,13 @@ namespace GALVEVIK.SPS.JQueryLists
              {
                  string ViewURL = "";
                  string EditURL = "";
-                 EditURL = "/Lists/" + System.Web.HttpContext.Current.Server.UrlEncode(list.Title) + "/EditForm.aspx?ID=" + Item.ID + "&Source=" + System.Web.HttpContext.Current.Server.UrlEncode(System.Web.HttpContext.Current.Request.Url.AbsoluteUri);
-                 ViewURL = "/Lists/" + System.Web.HttpContext.Current.Server.UrlEncode(list.Title) + "/DispForm.aspx?ID=" + Item.ID + "&Source=" + System.Web.HttpContext.Current.Server.UrlEncode(System.Web.HttpContext.Current.Request.Url.AbsoluteUri);
+                 EditURL = list.DefaultEditFormUrl + "?ID=" + Item.ID + "&Source=" + System.Web.HttpContext.Current.Server.UrlEncode(System.Web.HttpContext.Current.Request.Url.AbsoluteUri);
+                 ViewURL = list.DefaultDisplayFormUrl + "?ID=" + Item.ID + "&Source=" + System.Web.HttpContext.Current.Server.UrlEncode(System.Web.HttpContext.Current.Request.Url.AbsoluteUri);
 
                  Template = Template.Replace("[Row.EditUrl]", EditURL);
                  Template = Template.Replace("[Row.ViewUrl]", ViewURL);
+                 Template = Template.Replace("[Row.EditJavaScript]", "javascript:window.location.href='" + EditURL + "';");
+                 Template = Template.Replace("[Row.ViewJavaScript]", "javascript:window.location.href='" + ViewURL + "';");
              }
 
              // Sets cellspacing=0 cellpadding=0
