@@ -154,7 +154,7 @@ namespace GALVEVIK.SPS.JQueryLists
         {
             string style = "<span style=\"color: #000000;\"";
             if (!string.IsNullOrEmpty(Description))
-                style += " title=\"" + Description + "\"";
+                style += " title=\"" + Description.Replace("\"", "&quot;") + "\"";
             style += ">" + Title + ":</span><br>";
             this.Controls.Add(new LiteralControl(style));
         }
