@@ -108,7 +108,7 @@ namespace GALVEVIK.SPS.JQueryLists
                         {
                             if (string.IsNullOrEmpty(GroupValue))
                                 GroupValue = "0";
-                            if (item[GroupField]==null)
+                            else if (item[GroupField]==null)
                                 GroupValue = "0";
                             GroupKey = GetItemFieldValue(sp, item, GroupValue);
                         }
