@@ -166,6 +166,9 @@ namespace GALVEVIK.SPS.JQueryLists
 
         protected string GetTemplate(string Template, SPListItem Item, SPList list)
         {
+             if (Template == null)
+                return null;
+
              if (Template.IndexOf("[WebPart.Group]") != -1)
                 Template = Template.Replace("[WebPart.Group]", GetItemFieldValue(list, Item, GroupField));
 
