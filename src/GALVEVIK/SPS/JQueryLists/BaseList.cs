@@ -208,11 +208,12 @@ namespace GALVEVIK.SPS.JQueryLists
             {
                 if (Template.IndexOf("[Row.") != -1)
                 {
+                    int pos = 0;
                     do
                     {
                         int firstpos, secondpos;
                         string start, field, end;
-                        firstpos = Template.IndexOf("[Row.");
+                        firstpos = Template.IndexOf("[Row.", pos);
                         secondpos = Template.IndexOf("]", firstpos);
 
                         start = Template.Substring(0, firstpos);
@@ -223,7 +224,8 @@ namespace GALVEVIK.SPS.JQueryLists
                         fieldvalue = GetItemFieldValue(list, Item, field);
                         
                         Template = start + fieldvalue + end;
-                    } while (Template.IndexOf("[Row.") != -1);
+                        pos = start.Length + fieldvalue.Length;
+                    } while (Template.IndexOf("[Row.", pos) != -1);
 
                 }
             }
