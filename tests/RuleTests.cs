@@ -3,7 +3,7 @@ using Xunit;
 
 namespace TabsList.Tests
 {
-    /// <summary>The rules and error paths that the jobs rest on.</summary>
+    /// <summary>The rules and error paths that the features rest on.</summary>
     [Collection("site")]
     public class RuleTests
     {

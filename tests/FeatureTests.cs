@@ -8,13 +8,13 @@ using Xunit;
 
 namespace TabsList.Tests
 {
-    /// <summary>One test a job, each on the page that the start command serves.</summary>
+    /// <summary>One test a feature, each on the page that the start command serves.</summary>
     [Collection("site")]
-    public class JobTests
+    public class FeatureTests
     {
         private readonly Site site;
 
-        public JobTests(Site site)
+        public FeatureTests(Site site)
         {
             this.site = site;
         }
