@@ -129,13 +129,13 @@ namespace GALVEVIK.SPS.JQueryLists
 
                         if (myHashTable[GroupKey] == null)
                         {
-                            System.Collections.ArrayList ContentList = new ArrayList();
+                            ArrayList ContentList = new ArrayList();
                             ContentList.Add(ContentValue);
                             myHashTable.Add(GroupKey, ContentList);
                         }
                         else
                         {
-                            System.Collections.ArrayList ContentList = (ArrayList)myHashTable[GroupKey];
+                            ArrayList ContentList = (ArrayList)myHashTable[GroupKey];
                             ContentList.Add(ContentValue);
                         }
                     }
@@ -160,8 +160,7 @@ namespace GALVEVIK.SPS.JQueryLists
 
         protected SPListCollection GetLists()
         {
-            SPWeb w = SPContext.Current.Web;
-            return w.Lists;
+            return SPContext.Current.Web.Lists;
         }
 
         protected string GetTemplate(string Template, SPListItem Item, SPList list)
@@ -174,10 +173,8 @@ namespace GALVEVIK.SPS.JQueryLists
 
              if (Template.IndexOf("[Row.EditUrl]") != -1 || Template.IndexOf("[Row.EditJavaScript]") != -1 || Template.IndexOf("[Row.ViewUrl]") != -1 || Template.IndexOf("[Row.ViewJavaScript]") != -1)
              {
-                 string ViewURL = "";
-                 string EditURL = "";
-                 EditURL = list.DefaultEditFormUrl + "?ID=" + Item.ID + "&Source=" + System.Web.HttpContext.Current.Server.UrlEncode(System.Web.HttpContext.Current.Request.Url.AbsoluteUri);
-                 ViewURL = list.DefaultDisplayFormUrl + "?ID=" + Item.ID + "&Source=" + System.Web.HttpContext.Current.Server.UrlEncode(System.Web.HttpContext.Current.Request.Url.AbsoluteUri);
+                 string EditURL = list.DefaultEditFormUrl + "?ID=" + Item.ID + "&Source=" + System.Web.HttpContext.Current.Server.UrlEncode(System.Web.HttpContext.Current.Request.Url.AbsoluteUri);
+                 string ViewURL = list.DefaultDisplayFormUrl + "?ID=" + Item.ID + "&Source=" + System.Web.HttpContext.Current.Server.UrlEncode(System.Web.HttpContext.Current.Request.Url.AbsoluteUri);
 
                  Template = Template.Replace("[Row.EditUrl]", EditURL);
                  Template = Template.Replace("[Row.ViewUrl]", ViewURL);
@@ -190,15 +187,13 @@ namespace GALVEVIK.SPS.JQueryLists
              {
                  if (Template.IndexOf("cellspacing=", StringComparison.OrdinalIgnoreCase) == -1)
                  {
-                     int i;
-                     i = Template.IndexOf("<table", StringComparison.OrdinalIgnoreCase);
+                     int i = Template.IndexOf("<table", StringComparison.OrdinalIgnoreCase);
                      Template = Template.Substring(0, i + 6) + " cellspacing=\"0\"" + Template.Substring(i + 6);
                  }
 
                  if (Template.IndexOf("cellpadding=", StringComparison.OrdinalIgnoreCase) == -1)
                  {
-                     int i;
-                     i = Template.IndexOf("<table", StringComparison.OrdinalIgnoreCase);
+                     int i = Template.IndexOf("<table", StringComparison.OrdinalIgnoreCase);
                      Template = Template.Substring(0, i + 6) + " cellpadding=\"0\"" + Template.Substring(i + 6);
                  }
              }
@@ -211,17 +206,14 @@ namespace GALVEVIK.SPS.JQueryLists
                     int pos = 0;
                     do
                     {
-                        int firstpos, secondpos;
-                        string start, field, end;
-                        firstpos = Template.IndexOf("[Row.", pos);
-                        secondpos = Template.IndexOf("]", firstpos);
+                        int firstpos = Template.IndexOf("[Row.", pos);
+                        int secondpos = Template.IndexOf("]", firstpos);
 
-                        start = Template.Substring(0, firstpos);
-                        field = Template.Substring(firstpos + 5, secondpos - firstpos - 5);
-                        end = Template.Substring(secondpos + 1, Template.Length - secondpos - 1);
+                        string start = Template.Substring(0, firstpos);
+                        string field = Template.Substring(firstpos + 5, secondpos - firstpos - 5);
+                        string end = Template.Substring(secondpos + 1, Template.Length - secondpos - 1);
 
-                        string fieldvalue;
-                        fieldvalue = GetItemFieldValue(list, Item, field);
+                        string fieldvalue = GetItemFieldValue(list, Item, field);
                         
                         Template = start + fieldvalue + end;
                         pos = start.Length + fieldvalue.Length;
@@ -261,8 +253,7 @@ namespace GALVEVIK.SPS.JQueryLists
                       
                     	SPFieldUser su = (SPFieldUser)f;
                     	SPFieldUserValue us = (SPFieldUserValue)su.GetFieldValue(s.ToString());
-                    	SPUser user = us.User;
-                    	s = user.Name;
+                    	s = us.User.Name;
                     }
                     else if (f is SPFieldUrl)
                     {

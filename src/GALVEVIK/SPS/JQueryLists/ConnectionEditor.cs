@@ -97,7 +97,7 @@ namespace GALVEVIK.SPS.JQueryLists
             }
 
             SPList sp = SPContext.Current.Web.Lists[listname];
-            if ((sp != null))
+            if (sp != null)
             {
                 SortedList l = new SortedList();
                 foreach (SPField field in sp.Fields)
