@@ -101,16 +101,16 @@ namespace GALVEVIK.SPS.JQueryLists
                     foreach (SPListItem spItem in mySPItems)
                     {
                         SPListItem item = sp.Items[spItem.UniqueId];
-                        string GroupValue = GroupField;
+                        string GroupByField = GroupField;
                         string GroupKey = "";
 
                         if (string.IsNullOrEmpty(GroupTemplate))
                         {
-                            if (string.IsNullOrEmpty(GroupValue))
-                                GroupValue = "0";
+                            if (string.IsNullOrEmpty(GroupByField))
+                                GroupByField = "0";
                             else if (item[GroupField]==null)
-                                GroupValue = "0";
-                            GroupKey = GetItemFieldValue(sp, item, GroupValue);
+                                GroupByField = "0";
+                            GroupKey = GetItemFieldValue(sp, item, GroupByField);
                         }
                         else
                         {
@@ -251,21 +251,21 @@ namespace GALVEVIK.SPS.JQueryLists
                     if (f is SPFieldUser)
                     {
                       
-                    	SPFieldUser su = (SPFieldUser)f;
-                    	SPFieldUserValue us = (SPFieldUserValue)su.GetFieldValue(s.ToString());
-                    	s = us.User.Name;
+                    	SPFieldUser userField = (SPFieldUser)f;
+                    	SPFieldUserValue userValue = (SPFieldUserValue)userField.GetFieldValue(s.ToString());
+                    	s = userValue.User.Name;
                     }
                     else if (f is SPFieldUrl)
                     {
-                    	SPFieldUrl su = (SPFieldUrl)f;
-                    	SPFieldUrlValue us = (SPFieldUrlValue)su.GetFieldValue(s.ToString());
-                    	s = us.Url;
+                    	SPFieldUrl urlField = (SPFieldUrl)f;
+                    	SPFieldUrlValue urlValue = (SPFieldUrlValue)urlField.GetFieldValue(s.ToString());
+                    	s = urlValue.Url;
                     }
                     
                     else if (f is SPFieldCalculated)
                     {
-                    	SPFieldCalculated su = (SPFieldCalculated)f;
-                    	s = su.GetFieldValueForEdit(s.ToString());
+                    	SPFieldCalculated calculatedField = (SPFieldCalculated)f;
+                    	s = calculatedField.GetFieldValueForEdit(s.ToString());
                     }
                     else if (f is SPFieldCurrency)
                     {
@@ -281,8 +281,8 @@ namespace GALVEVIK.SPS.JQueryLists
                     }
                     else if (f is SPFieldBoolean)
                     {
-			SPFieldBoolean su = (SPFieldBoolean )f;
-			s= su.GetFieldValue(s.ToString());
+			SPFieldBoolean booleanField = (SPFieldBoolean)f;
+			s= booleanField.GetFieldValue(s.ToString());
 			
 			if((bool)s)
 				s="Yes";
